@@ -267,8 +267,8 @@ namespace DorlaVex
             }
             catch (Exception e)
             {
-                // Download failures are only logged here and never reach Main.
                 logWriter.write("Exception encountered while retreiving data: " + e.Message);
+                throw;
             }
         }
 
