@@ -22,6 +22,7 @@ namespace DorlaVex
             string paramGlaxisReceiveURL = "";
 
             Boolean paramTestMode = false;
+            Boolean paramTestModeGiven = false;
 			
             // Setup logging Directory
 			DirectoryInfo logDir = new DirectoryInfo( strLogPath );
@@ -72,6 +73,7 @@ namespace DorlaVex
                     if (commandLineArgument.StartsWith("Test=1") || commandLineArgument.StartsWith("TEST=1") || commandLineArgument.StartsWith("TEST=true") || commandLineArgument.StartsWith("TEST=TRUE") || commandLineArgument.StartsWith("TestMode=1") || commandLineArgument.StartsWith("TESTMODE=1") || commandLineArgument.StartsWith("TESTMODE=true") || commandLineArgument.StartsWith("TESTMODE=TRUE"))
                     {
                         paramTestMode = true;
+                        paramTestModeGiven = true;
                         logWriter.write("TestMode command line argument found: Entering Test Mode");
 						cmdLineArgumentCount++;
 						break;
@@ -79,6 +81,7 @@ namespace DorlaVex
                     else if (commandLineArgument.StartsWith("Test=0") || commandLineArgument.StartsWith("TEST=0") || commandLineArgument.StartsWith("TEST=false") || commandLineArgument.StartsWith("TEST=FALSE") || commandLineArgument.StartsWith("TestMode=0") || commandLineArgument.StartsWith("TESTMODE=0") || commandLineArgument.StartsWith("TESTMODE=false") || commandLineArgument.StartsWith("TESTMODE=FALSE"))
                     {
                         paramTestMode = false;
+                        paramTestModeGiven = true;
                         logWriter.write("TestMode command line argument found: Entering in Production Mode");
 						cmdLineArgumentCount++;
 						break;
@@ -112,10 +115,10 @@ namespace DorlaVex
             
 				// test mode has not been explicitelydefined on the command line
 				// let's look in the config file
-				if (!paramTestMode) {
-					// The config is read whenever the flag is still false, including after an
-					// explicit Test=0. A missing or non-boolean TestMode value throws here, and
-					// the outer catch only logs the message.
+				if (!paramTestModeGiven) {
+					// The config is read only when no TestMode/Test argument was given, so an
+					// explicit Test=0 keeps production mode. A missing or non-boolean TestMode
+					// value throws here, and the outer catch only logs the message.
 					paramTestMode = Boolean.Parse(ConfigurationSettings.AppSettings["TestMode"]);
 					if (paramTestMode) {
 						logWriter.write("TestMode value found in config file: Entering Test Mode");
