@@ -70,7 +70,7 @@ namespace DorlaVex
                 {
                     // Only the listed spellings and casings are recognised. Because StartsWith is
                     // used, any longer text beginning with one of them also matches.
-                    if (commandLineArgument.StartsWith("Test=1") || commandLineArgument.StartsWith("TEST=1") || commandLineArgument.StartsWith("TEST=true") || commandLineArgument.StartsWith("TEST=TRUE") || commandLineArgument.StartsWith("TestMode=1") || commandLineArgument.StartsWith("TESTMODE=1") || commandLineArgument.StartsWith("TESTMODE=true") || commandLineArgument.StartsWith("TESTMODE=TRUE"))
+                    if (commandLineArgument.StartsWith("Test=1") || commandLineArgument.StartsWith("TEST=1") || commandLineArgument.StartsWith("TEST=true") || commandLineArgument.StartsWith("TEST=TRUE") || commandLineArgument.StartsWith("TestMode=1") || commandLineArgument.StartsWith("TestMode=true") || commandLineArgument.StartsWith("TESTMODE=1") || commandLineArgument.StartsWith("TESTMODE=true") || commandLineArgument.StartsWith("TESTMODE=TRUE"))
                     {
                         paramTestMode = true;
                         paramTestModeGiven = true;
