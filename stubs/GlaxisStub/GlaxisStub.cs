@@ -78,11 +78,12 @@ namespace GlaxisStub
             {
                 string received = Directory.CreateDirectory(Path.Combine(dataFolder, parentPID, "received")).FullName;
                 string name = (Directory.GetFiles(received, "*.xml").Length + 1) + ".xml";
+                long length;
                 using (FileStream file = File.Create(Path.Combine(received, name)))
                 {
                     request.InputStream.CopyTo(file);
+                    length = file.Length;
                 }
-                long length = new FileInfo(Path.Combine(received, name)).Length;
                 reply = Encoding.UTF8.GetBytes("<receipt><ParentPID>" + parentPID + "</ParentPID><file>" + name + "</file><bytes>" + length + "</bytes></receipt>");
             }
             else if (request.HttpMethod == "GET" && path.EndsWith("receive"))
