@@ -290,10 +290,10 @@ namespace DorlaVex
                 httpWebRequest.Method = "POST";
                 // The boundary is based on ticks so that each request gets a different value.
                 String strBoundary = "--------" + DateTime.Now.Ticks.ToString();
-                httpWebRequest.ContentType = "multipart/form-data;";
+                httpWebRequest.ContentType = "multipart/form-data; boundary=" + strBoundary;
 
                 StringBuilder sb = new StringBuilder();
-                sb.Append(strBoundary);
+                sb.Append("--" + strBoundary);
                 sb.Append("\r\n");
                 sb.Append("Content-Disposition: form-data; name=\"file\";");
                 sb.Append(" xmlfile=\"" + Path.GetFileName(file) + "\";");
@@ -306,7 +306,7 @@ namespace DorlaVex
 
 
                 byte[] postHeaderBytes = Encoding.ASCII.GetBytes(strPostHeader);
-                byte[] boundaryBytes = Encoding.ASCII.GetBytes("\r\n" + strBoundary + "\r\n");
+                byte[] boundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + strBoundary + "--\r\n");
 
                 try
                 {
@@ -315,20 +315,22 @@ namespace DorlaVex
                 catch (Exception exec)
                 {
                     logWriter.write("UploadFile: new get FileStream error" + exec.Message);
-                    return;
+                    throw;
                 }
 
-                // The body sent is the raw file bytes, so ContentLength must equal the file size
-                // exactly, or GetRequestStream writes fail.
+                // The body sent is the part header, the file bytes and the closing boundary, so
+                // ContentLength must equal their sizes exactly, or GetRequestStream writes fail.
                 byte[] arrFile = File.ReadAllBytes(file);
 
-                httpWebRequest.ContentLength = arrFile.Length;
+                httpWebRequest.ContentLength = postHeaderBytes.Length + arrFile.Length + boundaryBytes.Length;
 
                 try
                 {
                     using (requestStream = httpWebRequest.GetRequestStream())
                     {
+                        requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
                         requestStream.Write(arrFile, 0, arrFile.Length);
+                        requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
 
                         //Close
                         fileStream.Close();
@@ -340,13 +342,13 @@ namespace DorlaVex
                 catch (Exception e)
                 {
                     logWriter.write("UploadFile: GetRequestStream error " + e.Message);
-                    return;
+                    throw;
                 }
             }
             catch (Exception e)
             {
                 logWriter.write("UploadFile" + e.Message);
-                return;
+                throw;
             }
             finally
             {
@@ -378,9 +380,10 @@ namespace DorlaVex
             }
             catch (Exception e)
             {
-                // An HTTP error status also arrives here as a WebException and is logged, not
-                // rethrown, so the caller still treats the upload as done.
+                // An HTTP error status also arrives here as a WebException. It is logged and
+                // rethrown, so the file is not archived.
                 logWriter.write("Server responded with an error after upload: " + e.Message);
+                throw;
             }
         }
 

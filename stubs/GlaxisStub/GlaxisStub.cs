@@ -1,6 +1,7 @@
 // Stand-in for the Glaxis server, which can't be had here. It answers DorlaVex's two calls on
 // http://localhost:8181/, the address that src/App.config names: a POST on a path ending in
-// "send" stores the body as <data>/<ParentPID>/received/<n>.xml and answers a receipt, and a
+// "send" stores the part named "file" of its multipart form as <data>/<ParentPID>/received/<n>.xml
+// and answers a receipt (a request it can't read or store gets 500), and a
 // GET on a path ending in "receive" hands out the oldest file of <data>/<ParentPID>/outbox/
 // once, moving it to delivered/. Every request must carry a known ParentPID and Password.
 using System;
@@ -10,6 +11,8 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Net.Http.Headers;
 
 namespace GlaxisStub
 {
@@ -59,7 +62,15 @@ namespace GlaxisStub
                 catch (Exception e)
                 {
                     Console.WriteLine("Glaxis stand-in: " + e.Message);
-                    context.Response.Abort();
+                    try
+                    {
+                        context.Response.StatusCode = 500;
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.Abort(); // the reply was already under way
+                    }
                 }
             }
         }
@@ -78,10 +89,14 @@ namespace GlaxisStub
             {
                 string received = Directory.CreateDirectory(Path.Combine(dataFolder, parentPID, "received")).FullName;
                 string name = (Directory.GetFiles(received, "*.xml").Length + 1) + ".xml";
+                string boundary = HeaderUtilities.RemoveQuotes(MediaTypeHeaderValue.Parse(request.ContentType).Boundary).Value;
+                MultipartReader form = new MultipartReader(boundary, request.InputStream);
+                MultipartSection part;
+                while ((part = form.ReadNextSectionAsync().Result).GetContentDispositionHeader().Name != "file") { }
                 long length;
                 using (FileStream file = File.Create(Path.Combine(received, name)))
                 {
-                    request.InputStream.CopyTo(file);
+                    part.Body.CopyTo(file);
                     length = file.Length;
                 }
                 reply = Encoding.UTF8.GetBytes("<receipt><ParentPID>" + parentPID + "</ParentPID><file>" + name + "</file><bytes>" + length + "</bytes></receipt>");

@@ -111,6 +111,19 @@ namespace DorlaVex.Tests
         }
 
         [Fact]
+        public void FailedSendKeepsTheFilesInOutbound()
+        {
+            Directory.CreateDirectory(Path.Combine(data, "1001"));
+            File.WriteAllText(Path.Combine(data, "1001", "received"), "a file where the stand-in stores sent files");
+
+            string log = Run(AppConfigAccounts());
+
+            Assert.Contains("(500) Internal Server Error", log);
+            Assert.Equal(new[] { "a.xml", "b.xml", "c.txt" }, Names("outbound"));
+            Assert.Empty(Names("archive"));
+        }
+
+        [Fact]
         public void RefusedReceiveSendsAndArchivesNothing()
         {
             string log = Run(new Dictionary<string, string> { { "1001", "another" } });
