@@ -431,26 +431,27 @@ namespace DorlaVex
 			webrequest.CookieContainer = cookies;
 			
 			// add ContentType + boundary
-			webrequest.ContentType = "text/xml; boundary=" + boundary;
+			webrequest.ContentType = "multipart/form-data; boundary=" + boundary;
 			webrequest.Method = "POST";
 
 			// generate Headers
 
 			StringBuilder sb = new StringBuilder();
-			sb.Append("\r\n");
+			sb.Append("--");
             sb.Append(boundary);
             sb.Append("\r\n");
             sb.Append("Content-Disposition: form-data; name=\"");
-            sb.Append(Path.GetFileName(uploadfile));
+            sb.Append(fileFormName + "\"; filename=\"" + Path.GetFileName(uploadfile));
             sb.Append("\"");
             sb.Append("\r\n");
-            sb.Append("Content-Type: application/xml");
+            sb.Append("Content-Type: " + contenttype);
+            sb.Append("\r\n");
             sb.Append("\r\n");
             
 			String postHeader = sb.ToString();
 
             byte[] postHeaderBytes = Encoding.UTF8.GetBytes(postHeader);
-            byte[] boundaryBytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
+            byte[] boundaryBytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
 
 			// Open the file
 			Stream fileStream = new FileStream(uploadfile, FileMode.Open, FileAccess.Read);
