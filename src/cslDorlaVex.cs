@@ -374,7 +374,7 @@ namespace DorlaVex
                     // Each 4096-byte chunk is decoded as ASCII on its own, and the whole reply is
                     // logged as one entry.
                     while ((n = responseStream.Read(buff, 0, buff.Length)) != 0)
-                        response += System.Text.Encoding.ASCII.GetString(buff, 0, n);
+                        response += Encoding.ASCII.GetString(buff, 0, n);
                     logWriter.write(response);
                 }
             }
@@ -425,7 +425,6 @@ namespace DorlaVex
 			
 			// Create the data for our POST
 			HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(uri);
-			WebClient client = new WebClient();
 
 			// Add the file Upload Cookies
 			webrequest.CookieContainer = cookies;
@@ -469,13 +468,11 @@ namespace DorlaVex
 
             // The buffer is the smaller of the file length and 4096. An empty file gives a
             // zero-length buffer, so the read loop ends at once.
-            byte[] buffer = new Byte[(int)((((fileStream.Length) < 4096) ? (fileStream.Length) : 4096))];
+            byte[] buffer = new Byte[(int)(fileStream.Length < 4096 ? fileStream.Length : 4096)];
             int bytesRead = 0;
-            StringBuilder request = new StringBuilder();
 
             while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
             {
-                request.Append(buffer);
                 requestStream.Write(buffer, 0, bytesRead);
             }
             
